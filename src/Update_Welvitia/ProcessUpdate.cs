@@ -1,0 +1,8 @@
+namespace Update_Welvitia
+{
+    public enum ProcessUpdate
+    {
+        Welvitia,
+        WelvitiaCDP
+    }
+}
