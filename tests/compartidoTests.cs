@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Update_Welvitia.Utilidades;
 using Xunit;
@@ -14,6 +16,8 @@ namespace Update_Welvitia.Tests
             Assert.Equal("http://cloud.vendor.example/aliquoserver/", compartido.URI(" cloud.vendor.example "));
             Assert.Equal("http://host:8080/aliquoserver/", compartido.URI("http://host:8080/aliquoserver/update.svc"));
             Assert.Equal("http://host/aliquoserver/", compartido.URI("host\\aliquoserver\\service.asmx"));
+            Assert.Equal("https://host/aliquoserver/", compartido.URI("https://host/aliquoserver/update.svc"));
+            Assert.Equal("https", new server(compartido.URI("https://host") + "update.svc").connection.Endpoint.Binding.Scheme);
         }
 
         [Fact]
@@ -65,8 +69,29 @@ namespace Update_Welvitia.Tests
             Assert.Equal("nuevo", File.ReadAllText(Path.Combine(destino, "Welvitia.exe.config")));
             Assert.Equal("informe", File.ReadAllText(Path.Combine(destino, "PlugIn5", "Informes", "informe.rpt")));
 
+            //Un fichero bloqueado con Welvitia ya cerrado no deja la copia esperando sin fin
+            using (new FileStream(Path.Combine(destino, "Welvitia.exe.config"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Task copia = Task.Run(() => compartido.CopiarEstructura(origen, destino));
+                Assert.Same(copia, Task.WhenAny(copia, Task.Delay(30000)).Result);
+            }
+
             compartido.BorrarEstructura(descarga);
             Assert.False(Directory.Exists(descarga));
+        }
+
+        [Fact]
+        public void WaitClosedWelvitia_EsperaTambienAWelvitiaCDP()
+        {
+            string carpeta = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(carpeta);
+            File.Copy("/bin/sleep", Path.Combine(carpeta, "WelvitiaCDP"));
+            Process welvitiaCDP = Process.Start(Path.Combine(carpeta, "WelvitiaCDP"), "30");
+
+            Task espera = compartido.WaitClosedWelvitia();
+            Assert.False(espera.Wait(2000));
+            welvitiaCDP.Kill();
+            Assert.True(espera.Wait(5000));
         }
 
         private static string IdTerminal(string clave)

@@ -9,7 +9,7 @@ namespace Update_Welvitia
         public connectServer.IupdateClient connection;
         public server(string remoteAddress)
         {
-            BasicHttpBinding b = new BasicHttpBinding();
+            BasicHttpBinding b = new BasicHttpBinding(remoteAddress.ToLower().StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress service = new EndpointAddress(remoteAddress);
 
             connection = new connectServer.IupdateClient(b, service);

@@ -116,7 +116,7 @@ namespace Update.ViewModels
                 if(parameters.Contains("/update:") == true)
                 {
                     VersionTerminal = "1";
-                    addressLastServer = parameters.Substring(parameters.IndexOf("/update:") + 8);
+                    addressLastServer = parameters.Substring(parameters.IndexOf("/update:") + 8).Split(' ')[0];
                 }
 
                 Shared.shared.Log("Endpoint: " + Shared.shared.URI(addressLastServer) + "update.svc");
@@ -221,15 +221,16 @@ namespace Update.ViewModels
 
         private void FileDownload_Completed(object sender, EventArgs e)
         {
-            //Descarga completada
+            //Descarga completada o con error
             DownloadFileUserControl control = (DownloadFileUserControl)sender;
-            MessageStack(string.Format(Properties.Resources.Completed, control.Description));
+            Exception error = ((System.ComponentModel.AsyncCompletedEventArgs)e).Error;
+            MessageStack(error == null ? string.Format(Properties.Resources.Completed, control.Description) : error.Message);
 
             //Borrar barra de progreso
             StackList.Remove(control);
 
             //Si es Welvitia ejecutamos el update
-            if (control.FileName == fileTarget + ".zip")
+            if (error == null && control.FileName == fileTarget + ".zip")
             {
                 UpdateTerminal_Completed();
             }
@@ -305,7 +306,8 @@ namespace Update.ViewModels
 
         private void CrystalDownload_Completed(object sender, EventArgs e)
         {
-            MessageStack(string.Format(Properties.Resources.Updated, Properties.Resources.CrystalRuntime));
+            //Exited llega en otro hilo: el mensaje se añade en el de la ventana
+            Application.Current.Dispatcher.Invoke(() => MessageStack(string.Format(Properties.Resources.Updated, Properties.Resources.CrystalRuntime)));
             this.installing_Crystal = 3;
         }
         #endregion
@@ -365,7 +367,8 @@ namespace Update.ViewModels
 
         private void WebView2Download_Completed(object sender, EventArgs e)
         {
-            MessageStack(string.Format(Properties.Resources.Updated, Properties.Resources.WebView2Runtime));
+            //Exited llega en otro hilo: el mensaje se añade en el de la ventana
+            Application.Current.Dispatcher.Invoke(() => MessageStack(string.Format(Properties.Resources.Updated, Properties.Resources.WebView2Runtime)));
             this.installing_WebView = 3;
         }
         #endregion

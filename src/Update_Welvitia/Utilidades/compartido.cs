@@ -173,6 +173,7 @@ namespace Update_Welvitia.Utilidades
             catch (Exception ex)
             {
                 Log("Error CopiarEstructura: " + ex.Message);
+                throw;
             }
         }
 
@@ -188,6 +189,7 @@ namespace Update_Welvitia.Utilidades
                 {
                     //Metemos un do ... while
                     bool bCopiado = false;
+                    int iIntentos = 0;
 
                     do
                     {
@@ -203,6 +205,8 @@ namespace Update_Welvitia.Utilidades
                         {
                             //Hacemos lo que sea pero no seguimos.
                             Log("Error copiando fichero: " + sOrigen + " " + ex.Message);
+                            if (++iIntentos == 5)
+                                throw;
                             WaitClosedWelvitia().Wait();
                             bCopiado = false;
                         }
@@ -263,7 +267,7 @@ namespace Update_Welvitia.Utilidades
                 //Lo metemos todo dentro de un try control porque al no estar en ejecución da un error.
                 try
                 {
-                    if (Process.GetProcessesByName("Welvitia").Length == 0)
+                    if (Process.GetProcessesByName("Welvitia").Length + Process.GetProcessesByName("WelvitiaCDP").Length == 0)
                     {
                         bWelvitiaFound = false;
                     }
@@ -361,7 +365,8 @@ namespace Update_Welvitia.Utilidades
                 if (!File.Exists(Path.Combine(MyDirectoryStart, nombreFichero)))
                 {
                     //No existe el fichero lo descargamos del servidor
-                    DescargarFichero(string.Format(PathDownloadComplements, nombreFichero), Path.Combine(MyDirectoryStart, nombreFichero));
+                    if (!DescargarFichero(string.Format(PathDownloadComplements, nombreFichero), Path.Combine(MyDirectoryStart, nombreFichero)))
+                        return;
                 }
                 Log("MsiExec.exe /i \"" + Path.Combine(MyDirectoryStart, nombreFichero) + "\" /qr");
                 Process process = new Process()
@@ -457,7 +462,7 @@ namespace Update_Welvitia.Utilidades
             }
             if (!uri.EndsWith("/"))
                 uri += "/";
-            if (!uri.ToLower().StartsWith("http://"))
+            if (!uri.ToLower().StartsWith("http://") && !uri.ToLower().StartsWith("https://"))
                 uri = "http://" + uri;
             return uri;
         }

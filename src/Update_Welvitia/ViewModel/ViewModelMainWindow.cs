@@ -150,7 +150,7 @@ namespace Update_Welvitia.ViewModel
                     if (parametros.IndexOf("/update:") != -1)
                     {
                         fileUpdate = "1";
-                        addressLastServer = parametros.Substring(parametros.IndexOf("/update:") + 8);
+                        addressLastServer = parametros.Substring(parametros.IndexOf("/update:") + 8).Split(' ')[0];
                     }
 
                     compartido.Log("Endpoint: " + compartido.URI(addressLastServer) + "update.svc");
