@@ -290,12 +290,12 @@ namespace Update.ViewModels
                 Shared.shared.Log("MsiExec.exe /i \"" + Path.Combine(Shared.shared.MyDirectoryStart, Shared.shared.FileInstallCrystal) + "\" /qr");
                 MessageStack(string.Format(Properties.Resources.Installing, Properties.Resources.CrystalRuntime));
 
-                Process newWelvitiaServer = new Process();
-                newWelvitiaServer.StartInfo.FileName = "MsiExec.exe";
-                newWelvitiaServer.StartInfo.Arguments = "/i \"" + Path.Combine(Shared.shared.MyDirectoryStart, Shared.shared.FileInstallCrystal) + "\" /qr";
-                newWelvitiaServer.EnableRaisingEvents = true;
-                newWelvitiaServer.Exited += CrystalDownload_Completed;
-                newWelvitiaServer.Start();
+                Process newCrystal = new Process();
+                newCrystal.StartInfo.FileName = "MsiExec.exe";
+                newCrystal.StartInfo.Arguments = "/i \"" + Path.Combine(Shared.shared.MyDirectoryStart, Shared.shared.FileInstallCrystal) + "\" /qr";
+                newCrystal.EnableRaisingEvents = true;
+                newCrystal.Exited += CrystalDownload_Completed;
+                newCrystal.Start();
             }
             else
             {

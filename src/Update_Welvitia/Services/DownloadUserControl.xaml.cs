@@ -56,17 +56,17 @@ namespace Update_Welvitia.Services
         {
             DownloadProgress.Value = e.ProgressPercentage;
 
-            var megaResive = e.BytesReceived / 1024d / 1024d;
+            var megaReceived = e.BytesReceived / 1024d / 1024d;
 
             var megaTotal = e.TotalBytesToReceive / 1024d / 1024d;
 
-            var bytes = megaResive > 0 ? Convert.ToInt32(sw.Elapsed.TotalSeconds / megaResive * (megaTotal - megaResive)) : 0;
+            var remainingSeconds = megaReceived > 0 ? Convert.ToInt32(sw.Elapsed.TotalSeconds / megaReceived * (megaTotal - megaReceived)) : 0;
 
             txtDownloadInfo.Text = string.Format("{0} kb/s - {1} Mb - {2} Mb - {3} remaining time",
                 (e.BytesReceived / 1024d / sw.Elapsed.TotalSeconds).ToString("0.00"),
-                megaResive.ToString("0.00"),
+                megaReceived.ToString("0.00"),
                 megaTotal.ToString("0.00"),
-                TimeSpan.FromSeconds(bytes));
+                TimeSpan.FromSeconds(remainingSeconds));
         }
 
         private void DownloadCompleted(object sender, AsyncCompletedEventArgs e)

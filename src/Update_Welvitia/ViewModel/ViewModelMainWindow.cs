@@ -134,22 +134,22 @@ namespace Update_Welvitia.ViewModel
                     _status.Description = Properties.Resources.LoadConfiguration;
                     _status.ProgressBarValue += 10;
                     string addressLastServer = LoadLastServer();
-                    string fileUpdate = string.Empty;
+                    string versionTerminal = string.Empty;
 
                     if (procedimientoUpdate == ProcessUpdate.Welvitia)
                     {
-                        fileUpdate = compartido.FileVersion(Path.Combine(compartido.MyDirectoryStart, "Welvitia.exe"));
+                        versionTerminal = compartido.FileVersion(Path.Combine(compartido.MyDirectoryStart, "Welvitia.exe"));
                     }
                     else if (procedimientoUpdate == ProcessUpdate.WelvitiaCDP)
                     {
-                        fileUpdate = compartido.FileVersion(Path.Combine(compartido.MyDirectoryStart, "WelvitiaCDP.exe"));
+                        versionTerminal = compartido.FileVersion(Path.Combine(compartido.MyDirectoryStart, "WelvitiaCDP.exe"));
                     }
 
-                    compartido.Log("VersionTerminal: " + fileUpdate);
+                    compartido.Log("VersionTerminal: " + versionTerminal);
 
                     if (parametros.IndexOf("/update:") != -1)
                     {
-                        fileUpdate = "1";
+                        versionTerminal = "1";
                         addressLastServer = parametros.Substring(parametros.IndexOf("/update:") + 8).Split(' ')[0];
                     }
 
@@ -161,12 +161,12 @@ namespace Update_Welvitia.ViewModel
 
                     if (procedimientoUpdate == ProcessUpdate.Welvitia)
                     {
-                        newVersion = client.LastVersionClient(fileUpdate);
+                        newVersion = client.LastVersionClient(versionTerminal);
 
                     }
                     else if (procedimientoUpdate == ProcessUpdate.WelvitiaCDP)
                     {
-                        newVersion = client.LastVersionCDP(fileUpdate);
+                        newVersion = client.LastVersionCDP(versionTerminal);
                     }
 
                     if (!string.IsNullOrWhiteSpace(newVersion))
