@@ -58,8 +58,7 @@ namespace Update.UserControls
             double eof_size = e.TotalBytesToReceive / 1024d / 1024d;
 
             //Tiempo restante
-            double time_remaining;
-            time_remaining = sof_size > 0 ? Convert.ToInt32((stopWatch.Elapsed.TotalSeconds / sof_size) * (eof_size - sof_size)) : 0;
+            double time_remaining = sof_size > 0 ? Convert.ToInt32((stopWatch.Elapsed.TotalSeconds / sof_size) * (eof_size - sof_size)) : 0;
 
             txtDownloadInfo.Text = String.Format(Properties.Resources.RemainingTime, ((e.BytesReceived / 1024d) / stopWatch.Elapsed.TotalSeconds).ToString("#,##0.00"), sof_size.ToString("#,##0.00"), eof_size.ToString("#,##0.00"), TimeSpan.FromSeconds(time_remaining));
         }

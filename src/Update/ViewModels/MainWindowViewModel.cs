@@ -53,7 +53,7 @@ namespace Update.ViewModels
                 //Comprobaciones de ficheros precisos
                 Check_Files();
 
-                string parameters = Environment.CommandLine.ToString().ToLower();
+                string parameters = Environment.CommandLine.ToLower();
                 Shared.shared.Log(parameters);
 
                 //Traemos la aplicación al frente
@@ -72,7 +72,7 @@ namespace Update.ViewModels
                 }
 
                 int error = 0;
-                object excepcion = null;
+                ApplicationException excepcion = null;
 
                 try
                 {
@@ -92,8 +92,7 @@ namespace Update.ViewModels
                 //Error tratado
                 if (error == 1)
                 {
-                    ApplicationException e = (ApplicationException)excepcion;
-                    MessageStack(e.Message);
+                    MessageStack(excepcion.Message);
                     await Task.Delay(5000);
                 }
 
@@ -386,8 +385,7 @@ namespace Update.ViewModels
                 if (ds.Tables.Count > 0 && ds.Tables["Servers"].Rows.Count > 0)
                 {
                     //Filtro por si existe LastActive
-                    DataView dt = null;
-                    dt = new DataView(ds.Tables["Servers"]);
+                    DataView dt = new DataView(ds.Tables["Servers"]);
                     dt.RowFilter = "LastActive=True";
 
                     if (dt.Count > 0)

@@ -347,8 +347,7 @@ namespace Update_Welvitia.Utilidades
             //Si el identificador esta vacio lo recalculamos
             if (string.IsNullOrWhiteSpace(cId))
             {
-                Entities.cGUID GUID = new Entities.cGUID();
-                cId = GUID.Id;
+                cId = new Entities.cGUID().Id;
                 rkRegistro = Registry.LocalMachine.OpenSubKey(RegistryKey() + @"\Welvitia", true);
                 rkRegistro.SetValue("IdTerminal", cId);
                 rkRegistro.Close();

@@ -37,7 +37,7 @@ namespace Update_Welvitia.ViewModel
             }
 
             //Comprobamos si se pasa el parámetro de crystal
-            if (Environment.CommandLine.ToString().IndexOf("/frw") != -1)
+            if (Environment.CommandLine.IndexOf("/frw") != -1)
             {
                 compartido.Install_Crystal();
                 CloseProgram(false);
@@ -105,7 +105,7 @@ namespace Update_Welvitia.ViewModel
                 }));
 
                 Check_Files();
-                string parametros = Environment.CommandLine.ToString().ToLower();
+                string parametros = Environment.CommandLine.ToLower();
                 compartido.Log(parametros);
 
                 if (parametros.IndexOf("/security") != -1)
@@ -226,7 +226,7 @@ namespace Update_Welvitia.ViewModel
                 string sRutaDestino = Path.Combine(compartido.MyDirectoryStart, "Update");
                 compartido.ComprobarRuta(sRutaDestino);
 
-                string[] sParam = plugIn.Split(Convert.ToChar("#"));
+                string[] sParam = plugIn.Split('#');
                 //Params = URL,RutaOrigen,FicheroOrigen,Ruta de Destino.
                 _status.ProgressBarValue += 30;
                 compartido.DescargarFichero(Path.Combine(sParam[0], Path.Combine(sParam[1], sParam[2])), Path.Combine(sRutaDestino, sParam[2]));
@@ -277,8 +277,7 @@ namespace Update_Welvitia.ViewModel
 
                 if (DS.Tables.Count > 0 && DS.Tables["Servers"].Rows.Count > 0)
                 {
-                    DataView DV = null;
-                    DV = new DataView(DS.Tables["Servers"]);
+                    DataView DV = new DataView(DS.Tables["Servers"]);
                     DV.RowFilter = "LastActive=True";
 
                     if (DV.Count > 0)
